@@ -71,9 +71,9 @@ namespace Safe.API
 
         public string GetResults(string token, DataKey dataKey, string key)
         {
-            // Query values are concatenated as given, with no URL encoding; dataKey is sent by
-            // enum name, e.g. "SleepPeriods", not by number.
-            var request = BuildRequest(GETRESULTSURL + "?token=" + token + "&dataKey=" + dataKey.ToString() + "&key=" + key, GET);
+            // The token and key are URL-encoded into the query; dataKey is sent by enum name, e.g.
+            // "SleepPeriods", not by number.
+            var request = BuildRequest(GETRESULTSURL + "?token=" + HttpUtility.UrlEncode(token) + "&dataKey=" + dataKey.ToString() + "&key=" + HttpUtility.UrlEncode(key), GET);
             
             var response = ReadDataFromResponse(request);
             return response;
@@ -130,7 +130,7 @@ namespace Safe.API
                 stream.Write(Encoding.UTF8.GetBytes(postBody), 0, postBody.Length);
             }
 
-            var response = request.GetResponse();
+            using (var response = request.GetResponse())
             {
                 var stream = response.GetResponseStream();
                 AuthResult res;
@@ -146,7 +146,7 @@ namespace Safe.API
 
         private string ReadDataFromResponse(HttpWebRequest request)
         {
-            var response = request.GetResponse() as HttpWebResponse;
+            using var response = request.GetResponse() as HttpWebResponse;
             // A response with no declared length reports -1, so it passes this check; only an
             // explicit zero length is rejected.
             if (response == null || response.ContentLength == 0)

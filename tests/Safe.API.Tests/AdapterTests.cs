@@ -32,6 +32,10 @@ namespace Safe.API.Tests
             Assert.Contains("\"week2\"", results);
             Assert.Contains("\"pilots\"", results);
             Assert.Contains("C,10:00", results);
+
+            var reservedKey = "a+b/c=&d";
+            var reservedToken = adapter.UploadRoster("week2", "Name,Start\nE,11:00", reservedKey, true);
+            Assert.Contains("E,11:00", adapter.GetResults(reservedToken, DataKey.Status, reservedKey));
         }
     }
 }
