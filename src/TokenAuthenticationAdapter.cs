@@ -65,8 +65,7 @@ namespace Safe.API
             // UploadRequest.
             var request = BuildRequest(UPLOADROSTERURL, POST, Newtonsoft.Json.JsonConvert.SerializeObject(body));
 
-            var response = ReadDataFromResponse(request);
-            return response;
+            return ReadDataFromResponse(request);
         }
 
         public string GetResults(string token, DataKey dataKey, string key)
@@ -75,8 +74,7 @@ namespace Safe.API
             // "SleepPeriods", not by number.
             var request = BuildRequest(GETRESULTSURL + "?token=" + HttpUtility.UrlEncode(token) + "&dataKey=" + dataKey.ToString() + "&key=" + HttpUtility.UrlEncode(key), GET);
             
-            var response = ReadDataFromResponse(request);
-            return response;
+            return ReadDataFromResponse(request);
         }
 
         private HttpWebRequest BuildRequest(string actionRelativeUrl, string method, string postBody = null)
